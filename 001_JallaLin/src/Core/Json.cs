@@ -20,17 +20,17 @@ namespace JallaLin.Core
         /// A missing key or JSON null gives an empty string and a string is returned as is;
         /// anything else comes back as its JSON text, so the number 3 yields "3".
         /// </summary>
-        public static string S(JsonNode n, string k) { var v = n?[k]; return v == null ? "" : (v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : (v.GetValueKind() == JsonValueKind.Null ? "" : v.ToJsonString())); }
+        public static string S(this JsonNode n, string k) { var v = n?[k]; return v == null ? "" : (v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : (v.GetValueKind() == JsonValueKind.Null ? "" : v.ToJsonString())); }
         /// <summary>
         /// Only the literal true counts, so a string "true", the number 1 or a missing key all give
         /// false.
         /// </summary>
-        public static bool B(JsonNode n, string k) { var v = n?[k] as JsonValue; return v != null && v.GetValueKind() == JsonValueKind.True; }
+        public static bool B(this JsonNode n, string k) { var v = n?[k] as JsonValue; return v != null && v.GetValueKind() == JsonValueKind.True; }
         /// <summary>
         /// Truncates the double toward zero, so 2.9 becomes 2 and a missing key gives 0.
         /// </summary>
-        public static long L(JsonNode n, string k) { return (long)D(n, k); }
-        public static double D(JsonNode n, string k)
+        public static long L(this JsonNode n, string k) { return (long)D(n, k); }
+        public static double D(this JsonNode n, string k)
         {
             var v = n?[k] as JsonValue;
             if (v == null || v.GetValueKind() != JsonValueKind.Number) return 0;
@@ -41,11 +41,11 @@ namespace JallaLin.Core
             // point is read the same on every user locale.
             double p; return double.TryParse(v.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out p) ? p : 0;
         }
-        public static bool IsNull(JsonNode n, string k) { var v = n?[k]; return v == null || v.GetValueKind() == JsonValueKind.Null; }
+        public static bool IsNull(this JsonNode n, string k) { var v = n?[k]; return v == null || v.GetValueKind() == JsonValueKind.Null; }
         /// <summary>
         /// Null elements are skipped, so callers can dereference every item.
         /// </summary>
-        public static IEnumerable<JsonNode> A(JsonNode n, string k) { var a = n?[k] as JsonArray; return a == null ? Enumerable.Empty<JsonNode>() : a.Where(x => x != null); }
+        public static IEnumerable<JsonNode> A(this JsonNode n, string k) { var a = n?[k] as JsonArray; return a == null ? Enumerable.Empty<JsonNode>() : a.Where(x => x != null); }
     }
 
     /// <summary>Anwendungsprotokoll (rotierend) im Datenordner.</summary>

@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Builds both programs (the setup embeds the published program as payload.zip) and runs all tests:
+# the program's logic tests on .NET with the WindowsDesktop framework from NuGet, the setup's tests
+# under Mono. Needs mono-devel (see .ci/run).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+dotnet build 002_ElreZo/Setup.csproj -c Release
+bash tests/run-program-tests.sh
+bash tests/run-setup-tests.sh

@@ -34,7 +34,7 @@ $Texts = @{
     'Anmeldung fehlgeschlagen: Kontoeinschränkung – z. B. Mitglied von „Protected Users“ bzw. Authentifizierungsrichtlinie (nur Kerberos erlaubt).' = 'Sign-in failed: account restriction – e.g. member of "Protected Users" or an authentication policy (Kerberos only).'
     # neu (noch nicht in LangStrings.cs)
     'Anmeldung fehlgeschlagen: {0}' = 'Sign-in failed: {0}'; 'Benutzername oder Kennwort falsch.' = 'Wrong user name or password.'
-    'Domäne {0} nicht erreichbar.' = 'Domain {0} not reachable.'; 'Bitte zuerst anmelden.' = 'Please sign in first.'; 'FEHLER' = 'ERROR'
+    'Domäne {0} nicht erreichbar.' = 'Domain {0} not reachable.'; 'Bitte zuerst anmelden.' = 'Please sign in first.'
     'Laufende Bereinigung übernommen (geplanter Task "JallaLin").' = 'Running cleanup adopted (scheduled task "JallaLin").'
 }
 
@@ -180,7 +180,7 @@ $JobSb = {
     function LogL([string]$Text) { Emit ([ordered]@{ t = 'log'; name = $Name; text = $Text }) }
     function Fail([string]$Detail) {
         Msg ([ordered]@{ State = 'Fehler'; Step = (T 'Fehler'); Detail = $Detail; IsIndeterminate = $false; ProgressText = '' })
-        LogL ((T 'FEHLER') + ': ' + $Detail)
+        LogL ((T 'Fehler').ToUpperInvariant() + ': ' + $Detail)
     }
 
     # Messung auf dem Ziel: Laufwerke, Betriebssystem, Neustart ausstehend, Zahl der cleanmgr-Handler
@@ -336,7 +336,7 @@ $JobSb = {
             $err = if ($st -and [string]$st.Error) { [string]$st.Error } elseif ($ws -eq 'Error' -and [string]$st.Detail) { [string]$st.Detail } else { T 'Unerwartet beendet' }
             $set.Step = T 'Fehler'; $set.Detail = $err
             Msg $set $drives $steps
-            LogL ((T 'FEHLER') + ': ' + $err)
+            LogL ((T 'Fehler').ToUpperInvariant() + ': ' + $err)
         } else {
             $set.Step = if ($final -eq 'Fertig') { T 'Abgeschlossen' } else { T 'Abgebrochen' }
             $set.Detail = $summary

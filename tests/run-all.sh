@@ -5,6 +5,5 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
-dotnet build 002_ElreZo/Setup.csproj -c Release
-bash tests/run-program-tests.sh
 bash tests/run-setup-tests.sh
+bash tests/run-program-tests.sh

@@ -351,8 +351,8 @@ namespace ElreZo
             string staging = o.Dir + ".new";
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
             Directory.CreateDirectory(staging);
-            // Normalised with a trailing backslash for the prefix check below.
-            string stagingFull = Path.GetFullPath(staging).TrimEnd('\\') + @"\";
+            // Normalised with a trailing separator for the prefix check below.
+            string stagingFull = Path.GetFullPath(staging).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 
             using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
             using (var zip = new ZipArchive(payload, ZipArchiveMode.Read))

@@ -44,7 +44,6 @@ public sealed class SetupWindow : Window
         Title = SetupCore.Product + " – Setup";
         Width = 580; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        FontFamily = new FontFamily("Segoe UI"); FontSize = 13; UseLayoutRounding = true;
         var panel = new StackPanel { Margin = new Thickness(26, 22, 26, 20) };
 
         panel.Children.Add(new TextBlock { Text = SetupCore.Product, FontSize = 22, FontWeight = FontWeights.SemiBold });
@@ -97,13 +96,17 @@ public sealed class SetupWindow : Window
         _start.Visibility = _done.Visibility = Visibility.Collapsed;
         _main.IsDefault = true;
         panel.Children.Add(actions);
-        // Eigener Hintergrund, damit auch Render ein vollständiges Bild liefert.
-        Content = new Border { Background = SystemColors.WindowBrush, Child = panel };
+        // Hintergrund und Schrift am Inhalt selbst, damit Render ihn auch ohne Fenster gleich zeichnet.
+        var root = new Border { Background = SystemColors.WindowBrush, Child = panel, UseLayoutRounding = true };
+        TextElement.SetFontFamily(root, new FontFamily("Segoe UI"));
+        TextElement.SetFontSize(root, 13.0);
+        Content = root;
 
         ShowState();
         if (!SetupCore.HasPayload)
         {
             _status.Text = Localizer.Translate("Dieses Setup enthält kein Programmpaket.");
+            _status.Visibility = Visibility.Visible;
             _options.IsEnabled = _main.IsEnabled = false;
             _cancel.Content = Localizer.Translate("Schliessen");
         }
@@ -268,7 +271,9 @@ public sealed class SetupWindow : Window
     {
         try
         {
+            // Vom Fenster gelöst, damit das Layout ohne Fenster-Handle für sich allein läuft.
             var root = (FrameworkElement)w.Content;
+            w.Content = null;
             root.Measure(new Size(w.Width, double.PositiveInfinity));
             root.Arrange(new Rect(0, 0, w.Width, root.DesiredSize.Height));
             root.UpdateLayout();

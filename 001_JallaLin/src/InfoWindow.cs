@@ -30,7 +30,7 @@ public sealed class InfoWindow : Window
     private UpdateOffer? _offer;
 
     /// <summary>Text der Ergebniszeile (für die Demo).</summary>
-    internal string ResultText => _result.Text;
+    internal string ResultText { get; private set; } = "";
     /// <summary>True, wenn „Herunterladen und installieren“ sichtbar ist (für die Demo).</summary>
     internal bool InstallVisible => _install.Visibility == Visibility.Visible;
 
@@ -179,6 +179,7 @@ public sealed class InfoWindow : Window
     private void Result(string text, UpdateOffer? offer = null, bool error = false, bool links = false)
     {
         _offer = offer;
+        ResultText = text;
         _result.Inlines.Clear();
         _result.Inlines.Add(new Run(text));
         if (links) AddMaintLinks(_result.Inlines);
@@ -248,7 +249,7 @@ public sealed class InfoWindow : Window
     {
         try
         {
-            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
+            Process.Start(Environment.ProcessPath!);
             Application.Current.Shutdown();
         }
         catch (Exception ex) { Log.Write("Neustart: " + ex.Message); Result(ex.Message, error: true); }

@@ -83,7 +83,7 @@ public static class ErrorReport
         var s = Private.Replace(text, "…");
         foreach (var v in _sensitive.Keys.Concat([Environment.MachineName, Environment.UserName, Environment.UserDomainName])
                                      .Where(v => v.Length > 1).OrderByDescending(v => v.Length))
-            s = Regex.Replace(s, Regex.Escape(v), "…", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, @"(?<!\w)" + Regex.Escape(v) + @"(?!\w)", "…", RegexOptions.IgnoreCase);
         return s;
     }
 }

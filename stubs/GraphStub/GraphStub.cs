@@ -7,6 +7,7 @@
  * script. It keeps what it receives so the tests can read it back. RemediationsEnabled = false makes
  * the remediation calls answer 403 with a licensing message, as Graph does in such a tenant.
  */
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

@@ -4,6 +4,7 @@
  * starts each device once, "Auto" falls back to the platform script when remediations are not
  * licensed, and a device's status line ends up in its row. Then IntuneScripts' own rules.
  */
+using System.IO;
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;

@@ -51,6 +51,7 @@ public sealed class Settings
 
     // Intune
     public string IntuneClientId { get; set; } = "";
+    public string IntuneTenantId { get; set; } = "";
     public string IntuneMethod { get; set; } = "Auto";
 
     // Ansicht

@@ -362,7 +362,7 @@ public sealed class IntuneClient
             if (msg == null && fresh && (rem ? st!.S("remediationState") is "scriptError" or "remediationFailed" : st!.S("runState") is "fail" or "scriptError"))
             {
                 string err = rem ? Lang.T("Das Remediation-Skript ist auf dem Gerät fehlgeschlagen (Intune meldet einen Skriptfehler).")
-                                 : Lang.T("Das Plattformskript ist fehlgeschlagen.") + (st.L("errorCode") != 0 ? " " + Lang.F("Fehlercode {0}", st.L("errorCode")) : "");
+                                 : Lang.T("Das Plattformskript ist fehlgeschlagen.") + (st!.L("errorCode") != 0 ? " " + Lang.F("Fehlercode {0}", st!.L("errorCode")) : "");
                 msg = Msg(name, new() { ["State"] = States.Error, ["Step"] = Lang.T("Fehler"), ["Detail"] = err });
             }
             if (msg == null)
@@ -466,7 +466,7 @@ public sealed class IntuneClient
     }
 
     /// <summary>Ein Graph-Aufruf; Fehler → InvalidOperationException wie bei IntuneSetup („Microsoft Graph: HTTP {0} bei {1}“ + Hinweis).</summary>
-    private async Task<JsonNode?> Call(HttpMethod method, string path, JsonNode? body, CancellationToken ct)
+    private async Task<JsonNode> Call(HttpMethod method, string path, JsonNode? body, CancellationToken ct)
     {
         using var req = new HttpRequestMessage(method, path.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? path : _base + path);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _token(ct));
@@ -477,7 +477,7 @@ public sealed class IntuneClient
         using (resp)
         {
             var text = await resp.Content.ReadAsStringAsync(ct);
-            if (resp.IsSuccessStatusCode) return text.Length > 0 ? JsonNode.Parse(text) : null;
+            if (resp.IsSuccessStatusCode) return (text.Length > 0 ? JsonNode.Parse(text) : null)!;   // leer (204) → null; die J-Leser vertragen null
             string msg = "";
             try { msg = JsonNode.Parse(text)?["error"]?.S("message") ?? ""; } catch { }
             string hint = resp.StatusCode switch

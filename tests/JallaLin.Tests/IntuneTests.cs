@@ -158,5 +158,7 @@ public sealed class IntuneTests : IDisposable
         Assert.All(s, c => Assert.True(c < 128));
         using var gz = new GZipStream(new MemoryStream(Convert.FromBase64String(Var(s, "WorkerB64"))), CompressionMode.Decompress);
         Assert.Equal(Worker, new StreamReader(gz, Encoding.UTF8).ReadToEnd());
+        // .ci/run parses the built script with the PowerShell parser.
+        if (Environment.GetEnvironmentVariable("DKGCLEANER_SCRIPT_DUMP") is { Length: > 0 } dump) File.WriteAllText(dump, s);
     }
 }

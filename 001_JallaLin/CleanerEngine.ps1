@@ -64,6 +64,7 @@ $S = [hashtable]::Synchronized(@{
 })
 . $CommonSb
 $Runs = New-Object Collections.ArrayList
+try { Add-Type -AssemblyName System.DirectoryServices } catch { }
 
 function Get-WindowsUser { [Environment]::UserDomainName + '\' + [Environment]::UserName }
 
@@ -78,8 +79,8 @@ function Invoke-Hello {
 function New-Entry([string]$Path) {
     $auth = [DirectoryServices.AuthenticationTypes]'Secure, Sealing'
     if ($S.Cred) {
-        New-Object DirectoryServices.DirectoryEntry($Path, $S.Cred.UserName, $S.Cred.GetNetworkCredential().Password, $auth)
-    } else { New-Object DirectoryServices.DirectoryEntry($Path, $null, $null, $auth) }
+        [DirectoryServices.DirectoryEntry]::new($Path, $S.Cred.UserName, $S.Cred.GetNetworkCredential().Password, $auth)
+    } else { [DirectoryServices.DirectoryEntry]::new($Path, $null, $null, $auth) }
 }
 
 # Anmeldung: Kerberos-Bind (Negotiate, signiert und verschlüsselt) an RootDSE der Domäne
@@ -93,10 +94,10 @@ function Invoke-Login($Req) {
     $cred = $null
     try {
         $auth = [DirectoryServices.AuthenticationTypes]'Secure, Sealing'
-        if ($sso) { $de = New-Object DirectoryServices.DirectoryEntry("LDAP://$domain/RootDSE", $null, $null, $auth) }
+        if ($sso) { $de = [DirectoryServices.DirectoryEntry]::new("LDAP://$domain/RootDSE", $null, $null, $auth) }
         else {
             $pw = [string]$Req.password
-            $de = New-Object DirectoryServices.DirectoryEntry("LDAP://$domain/RootDSE", $user, $pw, $auth)
+            $de = [DirectoryServices.DirectoryEntry]::new("LDAP://$domain/RootDSE", $user, $pw, $auth)
             $cred = New-Object Management.Automation.PSCredential($user, (ConvertTo-SecureString $pw -AsPlainText -Force))
         }
         try {
@@ -124,7 +125,7 @@ function Invoke-Login($Req) {
 function Find-Computers([string]$Filter, [int]$Days, [bool]$Hide, [ref]$Hidden) {
     if (-not $Filter) { $Filter = '(objectCategory=computer)' }
     $root = New-Entry "LDAP://$($S.Domain)/$($S.NC)"
-    $ds = New-Object DirectoryServices.DirectorySearcher($root, $Filter)
+    $ds = [DirectoryServices.DirectorySearcher]::new($root, $Filter)
     $ds.PageSize = 500
     $ds.SearchScope = 'Subtree'
     foreach ($p in 'name', 'dNSHostName', 'operatingSystem', 'canonicalName', 'description', 'lastLogonTimestamp', 'servicePrincipalName', 'distinguishedName') { [void]$ds.PropertiesToLoad.Add($p) }
@@ -232,18 +233,18 @@ $JobSb = {
         param([int]$Skip, [bool]$Cancel)
         $Root = Join-Path $env:ProgramData 'JallaLin'
         if ($Cancel) { [IO.File]::WriteAllText("$Root\cancel.flag", (Get-Date).ToString('o')) }
-        function Rd([string]$Path) {
+        function Read-Shared([string]$Path) {
             if (-not (Test-Path -LiteralPath $Path)) { return '' }
             try {
                 $fs = [IO.File]::Open($Path, 'Open', 'Read', 'ReadWrite, Delete')
                 try { (New-Object IO.StreamReader($fs, [Text.Encoding]::UTF8)).ReadToEnd() } finally { $fs.Dispose() }
             } catch { '' }
         }
-        $lines = @((Rd "$Root\worker.log") -split "`r?`n")
+        $lines = @((Read-Shared "$Root\worker.log") -split "`r?`n")
         $n = [math]::Max(0, $lines.Count - 1)   # das letzte Stück ist leer oder eine halbe Zeile
         $new = @(); if ($n -gt $Skip) { $new = @($lines[$Skip..($n - 1)]) }
         $state = try { [string](Get-ScheduledTask -TaskName 'JallaLin' -ErrorAction Stop).State } catch { '' }
-        @{ Status = (Rd "$Root\status.json"); Lines = $new; Count = $n; Task = $state }
+        @{ Status = (Read-Shared "$Root\status.json"); Lines = $new; Count = $n; Task = $state }
     }
 
     $sess = $null
@@ -299,7 +300,7 @@ $JobSb = {
             if ($cancel) { $flagged = $true }
             foreach ($l in @($r.Lines)) { if ("$l".Trim()) { LogL ('› ' + $l) } }
             $skip = [int]$r.Count
-            if ($r.Status) { try { $st = $r.Status | ConvertFrom-Json } catch { } }
+            if ($r.Status) { try { $st = $r.Status | ConvertFrom-Json; $steps = @($st.Steps | Where-Object { $_ }) } catch { } }
             $ws = if ($st) { [string]$st.State } else { '' }
             if ($ws -in 'Done', 'Error', 'Cancelled') { break }
             if ($r.Task -notin 'Running', 'Queued' -and ((Get-Date) - $t0).TotalSeconds -gt 10) { break }
@@ -310,7 +311,6 @@ $JobSb = {
                 $set = [ordered]@{ State = $state; Step = [string]$st.Step; Detail = [string]$st.Detail; IsIndeterminate = ($p -lt 0)
                                    ProgressText = $(if ($p -ge 0 -and [int]$st.StepCount -gt 0) { F 'Schritt {0}/{1} · {2} %' ([int]$st.StepIndex) ([int]$st.StepCount) ([int]$p) } else { '' }) }
                 if ($p -ge 0) { $set.Percent = $p }
-                $steps = @($st.Steps | Where-Object { $_ })
                 Msg $set $drives $steps
             }
             Start-Sleep -Seconds 2
@@ -409,7 +409,8 @@ while (-not $quit) {
     try { $line = $stdin.ReadLine() } catch { $line = $null }
     if ($null -eq $line) { break }
     if (-not $line.Trim()) { continue }
-    $id = $null
+    # id auch aus einer unlesbaren Zeile, damit der wartende Aufruf seine Fehlerantwort bekommt
+    $id = if ($line -match '"id"\s*:\s*(\d+)') { [int]$Matches[1] } else { $null }
     try {
         $req = ConvertFrom-Json -InputObject $line
         $id = $req.id

@@ -398,6 +398,9 @@ public static partial class Lang
             ["seit {0} Min. keine Aktivität – beendet"] = "no activity for {0} min – stopped", ["Verbunden mit {0} (WinRM, Authentifizierung {1})."] = "Connected to {0} (WinRM, authentication {1}).",
             ["Worker-Version {0} bereitgestellt und gestartet (geplanter Task \"JallaLin\", Konto SYSTEM)."] = "Worker version {0} deployed and started (scheduled task \"JallaLin\", account SYSTEM).",
             ["Temp-Dateien: {0} Dateien / {1} MB gelöscht ({2} Ordner)"] = "Temp files: {0} files / {1} MB deleted ({2} folders)",
+            ["Anmeldung fehlgeschlagen: {0}"] = "Sign-in failed: {0}", ["Benutzername oder Kennwort falsch."] = "Wrong user name or password.",
+            ["Domäne {0} nicht erreichbar."] = "Domain {0} not reachable.", ["Bitte zuerst anmelden."] = "Please sign in first.",
+            ["Laufende Bereinigung übernommen (geplanter Task \"JallaLin\")."] = "Running cleanup adopted (scheduled task \"JallaLin\").",
             ["gerade eben"] = "just now", ["vor {0} Min."] = "{0} min ago", ["vor {0} h"] = "{0} h ago", ["vor {0} Tagen"] = "{0} days ago"
     };
 }

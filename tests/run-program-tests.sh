@@ -14,5 +14,8 @@ if [ ! -x "$R/dotnet" ]; then
         "$R/shared/Microsoft.WindowsDesktop.App/10.0.12"
 fi
 R=$(cd "$R" && pwd)
+# The tests' temp folders (data folders, update sources, downloads) go to one folder removed afterwards.
+export TMPDIR=$(mktemp -d)
+trap 'rm -rf "$TMPDIR"' EXIT
 DOTNET_ROOT=$R DOTNET_ReadyToRun=0 "$R/dotnet" test tests/JallaLin.Tests/JallaLin.Tests.csproj --no-restore "$@" \
   -- RunConfiguration.DotNetHostPath="$R/dotnet"

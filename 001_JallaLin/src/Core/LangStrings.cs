@@ -300,6 +300,13 @@ public static partial class Lang
             ["In der App-Registrierung fehlt die Umleitungs-URI http://localhost (Plattform „Mobile und Desktop“) – den Einrichtungsassistenten erneut ausführen."] = "The app registration lacks the redirect URI http://localhost (platform \"Mobile and desktop applications\") – run the setup wizard again.",
             ["Die App-Registrierung erlaubt keine öffentlichen Clients („Öffentliche Clientflows zulassen“) – den Einrichtungsassistenten erneut ausführen."] = "The app registration does not allow public clients (\"Allow public client flows\") – run the setup wizard again.",
             ["{0}: Geräte des Laufs {1} (Plattformskript)."] = "{0}: devices of run {1} (platform script).", ["{0}: Datenträgerbereinigung, Lauf {1} ({2})."] = "{0}: disk cleanup, run {1} ({2}).",
+            ["Warte auf Anmeldung an Microsoft 365 – bitte im Browser mit einem ADMIN-Konto bestätigen …"] = "Waiting for the Microsoft 365 sign-in – please confirm in the browser with an ADMIN account …",
+            ["Bei Anmeldung oder Zustimmung abgebrochen. Foederierte Gast-Benutzer (externe Mandanten) koennen nicht zustimmen – das Administratorkonto muss ein Konto des eigenen Mandanten sein."] = "Cancelled at sign-in or consent. Federated guest users (external tenants) cannot consent – the administrator account must be an account of your own tenant.",
+            ["Angemeldet als {0}."] = "Signed in as {0}.", ["App-Registrierung „{0}“ prüfen …"] = "Checking the app registration \"{0}\" …",
+            ["Vorhandene App-Registrierung weiterverwendet."] = "Existing app registration reused.", ["Lege App-Registrierung an …"] = "Creating the app registration …",
+            ["Stelle Berechtigungen sicher …"] = "Ensuring permissions …", ["Richte Service-Principal ein …"] = "Setting up the service principal …",
+            ["Prüfe Administrator-Zustimmung …"] = "Checking admin consent …", ["Erteile Administrator-Zustimmung …"] = "Granting admin consent …",
+            ["Direktes Erteilen klappte nicht: {0}"] = "Granting directly did not work: {0}",
             // ---- Info & Update
             ["Info & Update – IT SB Cleaner"] = "Info & Update – IT SB Cleaner", ["Lizenz"] = "License", ["Lizenz …"] = "License …", ["Sprache"] = "Language", ["Automatisch (Systemsprache)"] = "Automatic (system language)", ["Deutsch"] = "Deutsch",
             ["English"] = "English", ["Jetzt neu starten"] = "Restart now", ["Die Sprache wechselt nach einem Neustart des Programms."] = "The language changes after the program is restarted.", ["Programm"] = "Program",

@@ -48,7 +48,7 @@ public static partial class Lang
             ["Abbrechen"] = "Cancel", ["Nur Intune"] = "Intune only", ["Ohne Active Directory weiter – Clients werden nur über Intune bereinigt (Server brauchen die AD-Anmeldung)"] = "Continue without Active Directory – clients are cleaned up via Intune only (servers need the AD sign-in)",
             ["Kein Active Directory? Clients lassen sich auch nur über Intune bereinigen."] = "No Active Directory? Clients can also be cleaned up via Intune only.",
             ["Aktuelle Windows-Anmeldung verwenden"] = "Use current Windows sign-in", ["Aktuelle Windows-Anmeldung verwenden ({0})"] = "Use current Windows sign-in ({0})",
-            ["Ohne Active Directory"] = "Without Active Directory", ["Wird vorbereitet …"] = "Preparing …",
+            ["Ohne Active Directory"] = "Without Active Directory", ["Ohne Active Directory (nur Intune)"] = "Without Active Directory (Intune only)", ["Anmeldung"] = "Sign in", ["Wird vorbereitet …"] = "Preparing …",
             ["Dieser PC ist kein Mitglied einer Domäne – bitte Benutzer und Kennwort angeben."] = "This PC is not a domain member – please enter a user name and password.",
             ["Dieser PC ist kein Domänenmitglied – Anmeldung mit Benutzer und Kennwort (Kerberos)."] = "This PC is not a domain member – sign in with user name and password (Kerberos).",
             ["Die Engine (Windows PowerShell) läuft nicht: "] = "The engine (Windows PowerShell) is not running: ",

@@ -1,5 +1,5 @@
 ﻿# IT SB Cleaner – Engine (Windows PowerShell 5.1), gestartet von EngineClient (Core/Engine.cs).
-# Protokoll (../shared/ENGINE.md): je Zeile auf stdin eine JSON-Anweisung {id, cmd, …}; auf stdout je Nachricht das Zeichen U+001E
+# Protokoll: je Zeile auf stdin eine JSON-Anweisung {id, cmd, …}; auf stdout je Nachricht das Zeichen U+001E
 # und ein JSON-Objekt: zuerst {"t":"ready"}, dann je Anweisung {"t":"res","id":n,"ok":true,"data":{…}} bzw. {"ok":false,"error":"…"},
 # dazwischen Ereignisse {"t":"msg","name":…,"set":{…},"drives":[…],"steps":[…]} und {"t":"log","name":…,"text":…}.
 # Anweisungen: hello, login, loadAD, run (analyze|clean, je Ziel ein Runspace, höchstens `parallel` gleichzeitig), cancel, quit.
@@ -32,7 +32,6 @@ $Texts = @{
     'Worker-Version {0} bereitgestellt und gestartet (geplanter Task "JallaLin", Konto SYSTEM).' = 'Worker version {0} deployed and started (scheduled task "JallaLin", account SYSTEM).'
     "Zugriff verweigert: Das Konto {0} wurde angemeldet, hat auf {1} aber keine Rechte für WinRM. Es muss Mitglied der lokalen Gruppe 'Administratoren' sein (z. B. über eine Domänengruppe)." = "Access denied: the account {0} signed in but has no WinRM permissions on {1}. It must be a member of the local 'Administrators' group (e.g. through a domain group)."
     'Anmeldung fehlgeschlagen: Kontoeinschränkung – z. B. Mitglied von „Protected Users“ bzw. Authentifizierungsrichtlinie (nur Kerberos erlaubt).' = 'Sign-in failed: account restriction – e.g. member of "Protected Users" or an authentication policy (Kerberos only).'
-    # neu (noch nicht in LangStrings.cs)
     'Anmeldung fehlgeschlagen: {0}' = 'Sign-in failed: {0}'; 'Benutzername oder Kennwort falsch.' = 'Wrong user name or password.'
     'Domäne {0} nicht erreichbar.' = 'Domain {0} not reachable.'; 'Bitte zuerst anmelden.' = 'Please sign in first.'
     'Laufende Bereinigung übernommen (geplanter Task "JallaLin").' = 'Running cleanup adopted (scheduled task "JallaLin").'

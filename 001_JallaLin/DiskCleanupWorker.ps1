@@ -189,11 +189,11 @@ $TempStep = {
 $WuStep = {
     param($row)
     $running = @()
-    foreach ($n in 'wuauserv', 'BITS') {
-        $svc = Get-Service -Name $n -ErrorAction SilentlyContinue
-        if ($svc -and $svc.Status -ne 'Stopped') { $running += $n; Write-Log "Stop-Service $n"; Stop-Service -Name $n -Force }
-    }
     try {
+        foreach ($n in 'wuauserv', 'BITS') {
+            $svc = Get-Service -Name $n -ErrorAction SilentlyContinue
+            if ($svc -and $svc.Status -ne 'Stopped') { $running += $n; Write-Log "Stop-Service $n"; Stop-Service -Name $n -Force }
+        }
         $dl = Join-Path $env:windir 'SoftwareDistribution\Download'
         $items = @(Get-ChildItem -LiteralPath $dl -Force -ErrorAction SilentlyContinue)
         $files = @(Get-ChildItem -LiteralPath $dl -Recurse -Force -File -ErrorAction SilentlyContinue).Count

@@ -25,11 +25,12 @@ public static class ErrorReport
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     /// <summary>
-    /// Paths (drive, UNC, Unix home), e-mail addresses, IPv4/IPv6 addresses, host names with a
-    /// dot and hex identifiers of 16 or more digits, in that order.
+    /// Paths (drive, UNC, Unix home), e-mail addresses, IPv4/IPv6 addresses (IPv6 also shortened
+    /// with :: and with a zone index), host names with a dot and hex identifiers of 16 or more
+    /// digits, in that order.
     /// </summary>
     private static readonly Regex Private = new(
-        @"[A-Za-z]:\\[^\s""'<>|]*|\\\\[^\s""'<>|]+|(?<![\w.])/(?:home|Users|root|tmp|var)/[^\s""'<>|]*|[\w.+-]+@[\w-]+(?:\.[\w-]+)+|\b\d{1,3}(?:\.\d{1,3}){3}\b|\b(?:[0-9A-Fa-f]{1,4}:){2,7}[0-9A-Fa-f]{1,4}\b|\b[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)+\.[A-Za-z]{2,}\b|\b[0-9A-Fa-f-]{16,}\b",
+        @"[A-Za-z]:\\[^\s""'<>|]*|\\\\[^\s""'<>|]+|(?<![\w.])/(?:home|Users|root|tmp|var)/[^\s""'<>|]*|[\w.+-]+@[\w-]+(?:\.[\w-]+)+|\b\d{1,3}(?:\.\d{1,3}){3}\b|(?<!\w)(?:(?:[0-9A-Fa-f]{1,4}:){2,7}[0-9A-Fa-f]{1,4}|(?:[0-9A-Fa-f]{1,4}:){1,7}:(?:[0-9A-Fa-f]{1,4}(?::[0-9A-Fa-f]{1,4}){0,6})?|::[0-9A-Fa-f]{1,4}(?::[0-9A-Fa-f]{1,4}){0,6})(?:%[\w.]+)?(?!\w)|\b[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)+\.[A-Za-z]{2,}\b|\b[0-9A-Fa-f-]{16,}\b",
         RegexOptions.CultureInvariant);
 
     /// <summary>Merkt sich Namen, die in Fehlerberichten nie erscheinen dürfen; DOMÄNE\benutzer und benutzer@domäne auch in Teilen.</summary>

@@ -5,7 +5,8 @@
  * and the error-report setting. The check saves the source, reads version.json through Updater,
  * asks LicenseCore whether the maintenance covers a newer version and writes every outcome into
  * one result line; the install button appears only for an offer that may be installed. Installing
- * downloads and verifies the setup through Updater.FetchAsync, starts it and ends the program.
+ * (refused while the main window has running jobs) downloads and verifies the setup through
+ * Updater.FetchAsync, starts it and ends the program.
  */
 using System.Diagnostics;
 using System.IO;
@@ -225,6 +226,12 @@ public sealed class InfoWindow : Window
     private async Task Install()
     {
         if (_offer is not { } o) return;
+        if (Owner is MainWindow { BusyCount: > 0 } main)
+        {
+            Dialog.Show(this, Lang.T("Update nach den laufenden Aufträgen"),
+                Lang.F("Es laufen noch {0} Aufträge. Bitte warten, bis sie abgeschlossen sind – dann das Update starten.", main.BusyCount), Dialog.Kind.Info, Lang.T("OK"));
+            return;
+        }
         if (!Dialog.Show(this, Lang.F("Version {0} installieren?", o.Version),
             Lang.T("IT SB Cleaner wird dafür beendet und danach neu gestartet. Einstellungen bleiben erhalten."),
             Dialog.Kind.Question, Lang.T("Jetzt aktualisieren"), Lang.T("Abbrechen"))) return;

@@ -168,7 +168,7 @@ public class ErrorReportTests
     public void BuildHidesNamesPathsAndAddresses()
     {
         ErrorReport.AddSensitive("Anna Muster", "contoso.local", "CONTOSO\\admin.muster");
-        string[] secret = ["Anna Muster", "contoso.local", "CONTOSO", "admin.muster", Environment.MachineName, Environment.UserName, @"C:\Users\x\file.txt", "10.1.2.3"];
+        string[] secret = ["Anna Muster", "contoso.local", "CONTOSO", "admin.muster", Environment.MachineName, Environment.UserName, @"C:\Users\x\file.txt", "10.1.2.3", "2001:db8::1", "fe80::1%12"];
         JsonObject r;
         try { throw new InvalidOperationException("Fehler beim Bereinigen: " + string.Join(" | ", secret)); }
         catch (Exception ex) { r = ErrorReport.Build(ex); }

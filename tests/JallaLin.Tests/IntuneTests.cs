@@ -2,7 +2,8 @@
  * Tests of the Intune path through IntuneClient against the Graph stand-in (stubs/GraphStub):
  * devices become rows and join the AD rows, a remediation run uploads the scripts of its run ID and
  * starts each device once, "Auto" falls back to the platform script when remediations are not
- * licensed, and a device's status line ends up in its row. Then IntuneScripts' own rules.
+ * licensed, a device's status line ends up in its row, and a run left open is polled again by the
+ * next session. Then IntuneScripts' own rules.
  */
 using System.IO;
 using System.IO.Compression;
@@ -70,6 +71,11 @@ public sealed class IntuneTests : IDisposable
         Assert.Equal(["pc-2", "PC-1", "PC-3"], all.Select(r => r.Name));
         Assert.Equal(("md2", "aad2", "WinRM"), (ad.IntuneId, ad.AzureAdDeviceId, ad.Via));
         Assert.NotNull(ad.LastSync);
+
+        // Zwei Einträge eines Geräts nur in Intune: eine Zeile, der jüngste Kontakt gewinnt.
+        var older = new ServerItem { Name = "pc-1", Role = "client", InAd = false, Via = "Intune", IntuneId = "old", LastSync = DateTime.UtcNow.AddDays(-30) };
+        var one = Assert.Single(IntuneClient.Merge([], [older, rows[0]]));
+        Assert.Equal(("md1", rows[0].LastSync), (one.IntuneId, one.LastSync));
     }
 
     [Fact]
@@ -144,6 +150,27 @@ public sealed class IntuneTests : IDisposable
         Assert.True(open);
         Assert.Equal((States.Waiting, "Wartet auf Gerät"), (byName["PC-2"].State, byName["PC-2"].Step));
         Assert.Contains("letzter Kontakt vor 2 h", byName["PC-2"].Detail);
+    }
+
+    [Fact]
+    public async Task Open_run_is_read_back_from_the_data_folder_and_polled_to_its_end_by_a_new_client()
+    {
+        var rows = await _client.DevicesAsync();
+        var run = await _client.StartAsync(rows.Take(1).ToList(), Config, "Skript", Worker, _ => { });
+        _graph.RunStates[run.ScriptId] =
+        [
+            new() { ["id"] = run.ScriptId + ":md1", ["runState"] = "success", ["managedDevice"] = new JsonObject { ["id"] = "md1" },
+                    ["resultMessage"] = $$"""{"run":"{{run.RunId}}","state":"done","step":"Fertig","at":"2026-01-01T10:00:00Z"}""" },
+        ];
+
+        var saved = Assert.Single(IntuneRun.Open());
+        var applied = new List<JsonObject>();
+        bool open = await new IntuneClient(_graph.Base, _ => Task.FromResult("test-token")).PollAsync(saved, applied.Add);
+
+        Assert.Equal((run.RunId, "Skript", run.ScriptId, "PC-1"), (saved.RunId, saved.Method, saved.ScriptId, saved.Devices["md1"]));
+        Assert.False(open);
+        Assert.Equal(("PC-1", States.Done), (applied.Single().S("name"), applied.Single()["set"]!.S("State")));
+        Assert.Empty(IntuneRun.Open());
     }
 
     [Fact]

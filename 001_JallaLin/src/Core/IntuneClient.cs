@@ -7,6 +7,8 @@
  * when remediations fail before any device was triggered) creates a group of the devices and a
  * platform script assigned to it and triggers a sync. Polling reads the device run states, takes the
  * newest JSON line of the run that the script printed and turns it into a msg for Jobs.Apply.
+ * Runs whose polling is still open are kept in intune-runs.json in the data folder, so that the
+ * next session polls them again.
  */
 using System.Globalization;
 using System.IO;
@@ -15,13 +17,41 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Identity.Client;
 
 namespace JallaLin.Core;
 
 /// <summary>Ein Bereinigungslauf über Intune: Lauf-ID, Weg („Remediation“ bzw. „Skript“), Skript, Gruppe und Geräte (Intune-ID → Zeilenname).</summary>
-public sealed class IntuneRun { public string RunId = "", Method = "", ScriptId = "", GroupId = ""; public Dictionary<string, string> Devices = new(); }
+public sealed class IntuneRun
+{
+    public string RunId = "", Method = "", ScriptId = "", GroupId = ""; public Dictionary<string, string> Devices = new();
+
+    private static readonly JsonSerializerOptions Opt = new() { IncludeFields = true };
+    private static string OpenFile => Path.Combine(Paths.DataDir, "intune-runs.json");
+
+    /// <summary>Übergebene Läufe, deren Statusabfrage noch offen ist – auch die der letzten Sitzung.</summary>
+    public static List<IntuneRun> Open()
+    {
+        try { if (File.Exists(OpenFile)) return JsonSerializer.Deserialize<List<IntuneRun>>(File.ReadAllText(OpenFile), Opt) ?? []; }
+        catch (Exception ex) { Log.Write("Offene Intune-Läufe unlesbar: " + ex.Message); }
+        return [];
+    }
+
+    /// <summary>Merkt den Lauf als offen bzw. entfernt ihn, wenn seine Statusabfrage endet.</summary>
+    internal static void SetOpen(IntuneRun run, bool open)
+    {
+        var list = Open().Where(r => r.RunId != run.RunId).ToList();
+        if (open) list.Add(run);
+        try
+        {
+            Directory.CreateDirectory(Paths.DataDir);
+            File.WriteAllText(OpenFile, JsonSerializer.Serialize(list, Opt));
+        }
+        catch (Exception ex) { Log.Write("Offene Intune-Läufe nicht gespeichert: " + ex.Message); }
+    }
+}
 
 /// <summary>Zugriff auf Intune über Microsoft Graph: Anmeldung, Geräte, Start der Bereinigung und Statusabfrage.</summary>
 public sealed class IntuneClient
@@ -188,7 +218,7 @@ public sealed class IntuneClient
         var byName = list.GroupBy(r => r.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         foreach (var d in devices)
         {
-            if (!byName.TryGetValue(d.Name, out var ad)) { list.Add(d); continue; }
+            if (!byName.TryGetValue(d.Name, out var ad)) { list.Add(d); byName[d.Name] = d; continue; }
             // Doppelte Intune-Einträge: der mit dem jüngsten Kontakt gewinnt.
             if (ad.IntuneId != null && ad.LastSync >= d.LastSync) continue;
             ad.IntuneId = d.IntuneId; ad.AzureAdDeviceId = d.AzureAdDeviceId; ad.LastSync = d.LastSync;
@@ -274,6 +304,7 @@ public sealed class IntuneClient
                 }
                 if (sent == 0) throw last!;
                 run.Method = "Remediation";
+                IntuneRun.SetOpen(run, true);
                 return run;
             }
             catch (Exception ex) when (method == "Auto" && sent == 0 && ex is not OperationCanceledException)
@@ -286,6 +317,7 @@ public sealed class IntuneClient
             }
         }
         await PlatformAsync(run, devs, cfg, workerCode, apply, progress, ct);
+        IntuneRun.SetOpen(run, true);
         return run;
     }
 
@@ -344,7 +376,7 @@ public sealed class IntuneClient
 
     // ---- Status -----------------------------------------------------------------------------------
 
-    /// <summary>Eine Statusrunde; true, solange ein Gerät des Laufs nicht abgeschlossen ist.</summary>
+    /// <summary>Eine Statusrunde; true, solange ein Gerät des Laufs nicht abgeschlossen ist (sonst endet die Abfrage und der Lauf ist nicht mehr offen).</summary>
     public async Task<bool> PollAsync(IntuneRun run, Action<JsonObject> apply, CancellationToken ct = default)
     {
         bool rem = run.Method == "Remediation";
@@ -394,6 +426,7 @@ public sealed class IntuneClient
             }
             apply(msg);
         }
+        if (!open) IntuneRun.SetOpen(run, false);
         return open;
     }
 

@@ -225,13 +225,7 @@ public sealed class InfoWindow : Window
 
     private async Task Install()
     {
-        if (_offer is not { } o) return;
-        if (Owner is MainWindow { BusyCount: > 0 } main)
-        {
-            Dialog.Show(this, Lang.T("Update nach den laufenden Aufträgen"),
-                Lang.F("Es laufen noch {0} Aufträge. Bitte warten, bis sie abgeschlossen sind – dann das Update starten.", main.BusyCount), Dialog.Kind.Info, Lang.T("OK"));
-            return;
-        }
+        if (_offer is not { } o || (Owner is MainWindow main && main.UpdateRefused(this))) return;
         if (!Dialog.Show(this, Lang.F("Version {0} installieren?", o.Version),
             Lang.T("IT SB Cleaner wird dafür beendet und danach neu gestartet. Einstellungen bleiben erhalten."),
             Dialog.Kind.Question, Lang.T("Jetzt aktualisieren"), Lang.T("Abbrechen"))) return;

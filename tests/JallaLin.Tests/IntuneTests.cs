@@ -71,11 +71,14 @@ public sealed class IntuneTests : IDisposable
         Assert.Equal(["pc-2", "PC-1", "PC-3"], all.Select(r => r.Name));
         Assert.Equal(("md2", "aad2", "WinRM"), (ad.IntuneId, ad.AzureAdDeviceId, ad.Via));
         Assert.NotNull(ad.LastSync);
+        Assert.Equal(Lang.F("Frei laut Intune: {0} von {1}", Fmt.Bytes(2_000_000_000L), Fmt.Bytes(256_000_000_000L)),
+                     IntuneClient.MeasureMsg(ad)["set"]!.S("Step"));
 
-        // Zwei Einträge eines Geräts nur in Intune: eine Zeile, der jüngste Kontakt gewinnt.
-        var older = new ServerItem { Name = "pc-1", Role = "client", InAd = false, Via = "Intune", IntuneId = "old", LastSync = DateTime.UtcNow.AddDays(-30) };
+        // Zwei Einträge eines Geräts nur in Intune: eine Zeile, der jüngste Eintrag ersetzt sie ganz.
+        var older = new ServerItem { Name = "pc-1", Role = "client", InAd = false, Via = "Intune", IntuneId = "old", OS = "Windows 10.0.19045",
+                                     LastSync = DateTime.UtcNow.AddDays(-30), LastLogonDate = DateTime.Now.AddDays(-30) };
         var one = Assert.Single(IntuneClient.Merge([], [older, rows[0]]));
-        Assert.Equal(("md1", rows[0].LastSync), (one.IntuneId, one.LastSync));
+        Assert.Equal(("md1", rows[0].LastSync, rows[0].OS, rows[0].LastLogonDate), (one.IntuneId, one.LastSync, one.OS, one.LastLogonDate));
     }
 
     [Fact]

@@ -211,7 +211,8 @@ public sealed class IntuneClient
         }).ToList();
     }
 
-    /// <summary>AD-Clients und Intune-Geräte zusammenführen: gleicher Name → in die AD-Zeile übernommen, sonst eigene Zeile.</summary>
+    /// <summary>AD-Clients und Intune-Geräte zusammenführen: gleicher Name → in die AD-Zeile übernommen (Speicher nur, wenn
+    /// sie noch keine Messung hat), sonst eigene Zeile; bei doppelten Intune-Einträgen ersetzt der jüngste die Zeile ganz.</summary>
     public static List<ServerItem> Merge(IEnumerable<ServerItem> adClients, IEnumerable<ServerItem> devices)
     {
         var list = adClients.ToList();
@@ -221,6 +222,8 @@ public sealed class IntuneClient
             if (!byName.TryGetValue(d.Name, out var ad)) { list.Add(d); byName[d.Name] = d; continue; }
             // Doppelte Intune-Einträge: der mit dem jüngsten Kontakt gewinnt.
             if (ad.IntuneId != null && ad.LastSync >= d.LastSync) continue;
+            if (!ad.InAd) { list[list.IndexOf(ad)] = d; byName[d.Name] = d; continue; }
+            if (ad.FreeBeforeBytes < 0) { ad.FreeBeforeBytes = d.FreeBeforeBytes; ad.Drives = d.Drives; }
             ad.IntuneId = d.IntuneId; ad.AzureAdDeviceId = d.AzureAdDeviceId; ad.LastSync = d.LastSync;
             if (d.UserName.Length > 0) ad.UserName = d.UserName;
             if (d.UserDisplayName.Length > 0) ad.UserDisplayName = d.UserDisplayName;

@@ -184,6 +184,7 @@ namespace ElreZo
                 // entries apart by their starting with "Engine".
                 try { if (p.MainModule.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) res.Add(Localizer.FormatText("Programm (PID {0})", p.Id)); }
                 catch { }
+                finally { p.Dispose(); }
             }
             foreach (int pid in EnginePids(dir))
             {

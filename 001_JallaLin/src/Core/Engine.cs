@@ -49,10 +49,10 @@ namespace JallaLin.Core
         public Task Ready { get { return _ready.Task; } }
         public bool IsRunning { get { return _p != null && !_p.HasExited; } }
         /// <summary>
-        /// Joins up to 12 non-blank lines from the kept stderr lines in arrival order, so a failed
+        /// Joins the last 12 non-blank lines from the kept stderr lines in arrival order, so a failed
         /// startup can show what the engine printed.
         /// </summary>
-        public string ErrorTail { get { lock (_errLines) { return string.Join(Environment.NewLine, _errLines.Where(x => !string.IsNullOrWhiteSpace(x)).Take(12)); } } }
+        public string ErrorTail { get { lock (_errLines) { return string.Join(Environment.NewLine, _errLines.Where(x => !string.IsNullOrWhiteSpace(x)).TakeLast(12)); } } }
 
         public void Start(string enginePath)
         {
@@ -157,11 +157,12 @@ namespace JallaLin.Core
         public void Dispose()
         {
             // Asks the engine to quit, closes stdin, then waits three seconds before killing the
-            // process and its children; each step is guarded on its own so one failure does not
-            // skip the rest.
+            // process and its children, and at last releases the process's handles; each step is
+            // guarded on its own so one failure does not skip the rest.
             try { if (IsRunning) Write("{\"cmd\":\"quit\"}"); } catch { }
             try { lock (_writeLock) { if (_in != null) _in.Close(); } } catch { }
             try { if (_p != null && !_p.WaitForExit(3000)) _p.Kill(true); } catch { }
+            try { if (_p != null) _p.Dispose(); } catch { }
         }
     }
 }

@@ -1,8 +1,8 @@
 /*
  * Signs an administrator in through the MSAL device-code flow, then drives a fixed sequence of
  * Microsoft Graph calls with that one access token: find or create the app registration by display
- * name, correct an existing one, create its service principal, find Graph's own service principal,
- * assign the group-member role and optionally post a tenant-wide grant. Each step uses ids
+ * name, correct an existing one, find or create its service principal, find Graph's own service
+ * principal, assign the group-member role and optionally post a tenant-wide grant. Each step uses ids
  * returned by earlier steps, so the order cannot be rearranged. Every HTTP request goes through
  * Call, which turns any non-success status into an InvalidOperationException. The caller receives
  * a Result with the client id, tenant id and a consent link.
@@ -176,9 +176,10 @@ public static class IntuneSetup
 
         // Service-Principal der App sicherstellen, Graph-Service-Principal holen
         Say(Lang.T("Richte Service-Principal ein …"));
-        // A failing POST throws inside Call and ends the run. A null body is treated as failure
-        // too.
-        var appSp = await Call(auth.AccessToken, HttpMethod.Post, "servicePrincipals", new JsonObject { ["appId"] = clientId }, ct)
+        // A reused app keeps its existing service principal; only when none is found is one created.
+        // A failing POST throws inside Call and ends the run. A null body is treated as failure too.
+        var appSp = (existing != null ? ((await Call(auth.AccessToken, HttpMethod.Get, $"servicePrincipals?$filter=appId eq '{clientId}'", null, ct))?["value"] as JsonArray)?.OfType<JsonNode>().FirstOrDefault() : null)
+                    ?? await Call(auth.AccessToken, HttpMethod.Post, "servicePrincipals", new JsonObject { ["appId"] = clientId }, ct)
                     ?? throw new InvalidOperationException("Service-Principal konnte nicht angelegt werden.");
         // Selects appRoles because the role id is looked up from them. If no service principal
         // matches, the run stops.
@@ -202,14 +203,13 @@ public static class IntuneSetup
             if (principalId != null)
             {
                 var roleId = role["id"]?.GetValue<string>();
-                try
-                {
-                    // Any error from this POST is ignored, and the run continues to the consent
-                    // step.
+                // An assignment left by an earlier run is kept; otherwise a failing POST throws inside
+                // Call and ends the run.
+                var assigned = (await Call(auth.AccessToken, HttpMethod.Get, $"servicePrincipals/{principalId}/appRoleAssignments", null, ct))?["value"]?.AsArray()
+                    .OfType<JsonNode>().Any(a => J.S(a, "appRoleId") == roleId && J.S(a, "resourceId") == graphSpId) == true;
+                if (!assigned)
                     await Call(auth.AccessToken, HttpMethod.Post, $"servicePrincipals/{principalId}/appRoleAssignments",
                         new JsonObject { ["principalId"] = principalId, ["resourceId"] = graphSpId, ["appRoleId"] = roleId }, ct);
-                }
-                catch { }
             }
         }
 

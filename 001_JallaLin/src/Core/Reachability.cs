@@ -41,7 +41,7 @@ public static class Fmt
         // Zero or negative durations show nothing; 3725 gives 1:02:05 and 125 gives 2:05.
         if (s <= 0) return "";
         var t = TimeSpan.FromSeconds(s);
-        return t.TotalHours >= 1 ? t.ToString(@"h\:mm\:ss") : t.ToString(@"m\:ss");
+        return t.TotalHours >= 1 ? (int)t.TotalHours + t.ToString(@"\:mm\:ss") : t.ToString(@"m\:ss");
     }
     public static string Gb(long b) => (b / 1073741824.0).ToString("N2", De);
 

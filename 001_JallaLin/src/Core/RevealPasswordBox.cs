@@ -122,7 +122,9 @@ public class RevealPasswordBox : UserControl
     private void Hide()
     {
         if (_tb.Visibility == Visibility.Visible) { _sync = true; _pb.Password = _tb.Text; _sync = false; }
-        _tb.Text = string.Empty;
+        // Emptied under _sync: when hiding because the control became invisible, the eye is still
+        // checked and TextChanged would otherwise copy the empty text into the password.
+        _sync = true; _tb.Text = string.Empty; _sync = false;
         // Collapsing before unchecking matters: setting IsChecked to false raises Unchecked, which
         // calls Hide again, and that nested call must not copy the now-empty TextBox into the
         // password.

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Runs the program's logic tests on Linux: a private dotnet root that holds the WindowsDesktop
-# shared framework from its NuGet package (WPF's managed assemblies), as ../shared/TESTING.md shows.
+# shared framework from its NuGet package (WPF's managed assemblies).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet restore tests/JallaLin.Tests/JallaLin.Tests.csproj

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Runs the setup's tests under Mono with their own HOME, so Options.DefaultData and Mono's registry
-# land in a temp folder (see ../shared/TESTING.md).
+# land in a temp folder.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/Setup.Tests -c Release

@@ -4,9 +4,6 @@
  * StepRow formats one run step with its colour kind and indent, and CategoryOption is a switchable
  * cleanup category with a tooltip. Sizes and durations go through Fmt and texts through Lang.
  */
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-
 namespace JallaLin.Core;
 
 public sealed class DriveRow

@@ -82,10 +82,10 @@ static class Demo
 
             bool stored = LicenseCore.TermsAccepted && Settings.Load().TermsAccepted.Length > 0;
             var t2 = lic.DemoTerms(false);
-            bool okz = LicenseCore.TermsRequired
+            bool termsOk = LicenseCore.TermsRequired
                 ? t0.Item1 && !t0.Item2 && !t0.Item3 && !t0.Item4 && t1.Item2 && t1.Item3 && t1.Item4 && stored && !t2.Item3 && !LicenseCore.TermsAccepted
                 : !t0.Item1 && t0.Item3 && t0.Item4;
-            TermsResults.Add($"{(okz ? "OK    " : "FEHLER ")}{theme}: AGB-Häkchen sichtbar={t0.Item1}, vorher Aktivieren={t0.Item3}/Testen={t0.Item4}, nachher {t1.Item3}/{t1.Item4}, gemerkt={stored}, wieder entfernt {t2.Item3}/{t2.Item4}");
+            TermsResults.Add($"{(termsOk ? "OK    " : "FEHLER ")}{theme}: AGB-Häkchen sichtbar={t0.Item1}, vorher Aktivieren={t0.Item3}/Testen={t0.Item4}, nachher {t1.Item3}/{t1.Item4}, gemerkt={stored}, wieder entfernt {t2.Item3}/{t2.Item4}");
             lic.Close();
 
             // Wartung: Hinweis vor dem Ablauf und Zustand nach dem Ablauf
@@ -220,7 +220,7 @@ static class Demo
                 chk(testAuth || ex.Message.Contains(Lang.IsEn ? "sign in" : "anmelden"), "loadAD ohne Anmeldung/Domäne: " + ex.Message);
             }
 
-            if (Environment.GetEnvironmentVariable("DKGCLEANER_TESTAUTH") == "1")
+            if (testAuth)
             {
                 MainWindow.NoAutoLoad = true;
                 var w = new MainWindow("Selbsttest", "-", worker) { ShowActivated = false, WindowStartupLocation = System.Windows.WindowStartupLocation.Manual, Left = -30000, Top = 0 };

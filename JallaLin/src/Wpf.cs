@@ -17,14 +17,14 @@ namespace JallaLin
         /// <summary>
         /// Action run on every Execute; the command parameter is ignored.
         /// </summary>
-        private readonly Action jo;
-        public Cmd(Action a) { jo = a; }
+        private readonly Action _action;
+        public Cmd(Action a) { _action = a; }
         /// <summary>
         /// Never raised, since CanExecute always returns true.
         /// </summary>
         public event EventHandler CanExecuteChanged { add { } remove { } }
         public bool CanExecute(object p) { return true; }
-        public void Execute(object p) { jo(); }
+        public void Execute(object p) { _action(); }
     }
 
     /// <summary>Textschärfe: App-weit TextFormattingMode je nach DPI-Skalierung + ClearType-Hint.

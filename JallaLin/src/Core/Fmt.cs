@@ -15,7 +15,7 @@ namespace JallaLin.Core;
 /// <summary>Größen- und Zeitdarstellung.</summary>
 public static class Fmt
 {
-    private static CultureInfo De => Lang.Culture;
+    private static CultureInfo Culture => Lang.Culture;
     public static string Date(DateTime d) => d.ToString(Lang.IsEn ? "yyyy-MM-dd" : "dd.MM.yyyy", CultureInfo.InvariantCulture);
 
     /// <summary>
@@ -28,11 +28,11 @@ public static class Fmt
         double v = Math.Abs((double)b);
         string sign = b < 0 ? "−" : signed && b > 0 ? "+" : "";
         string num =
-            v >= 1099511627776 ? (v / 1099511627776).ToString("N2", De) + " TB"
-            : v >= 1.073741824e9 ? (v / 1073741824).ToString("N2", De) + " GB"
-            : v >= 1048576 ? (v / 1048576).ToString("N1", De) + " MB"
-            : v >= 1024 ? (v / 1024).ToString("N0", De) + " KB"
-            : v.ToString("N0", De) + " B";
+            v >= 1099511627776 ? (v / 1099511627776).ToString("N2", Culture) + " TB"
+            : v >= 1073741824 ? (v / 1073741824).ToString("N2", Culture) + " GB"
+            : v >= 1048576 ? (v / 1048576).ToString("N1", Culture) + " MB"
+            : v >= 1024 ? (v / 1024).ToString("N0", Culture) + " KB"
+            : v.ToString("N0", Culture) + " B";
         return sign + num;
     }
 
@@ -43,7 +43,7 @@ public static class Fmt
         var t = TimeSpan.FromSeconds(s);
         return t.TotalHours >= 1 ? (int)t.TotalHours + t.ToString(@"\:mm\:ss") : t.ToString(@"m\:ss");
     }
-    public static string Gb(long b) => (b / 1073741824.0).ToString("N2", De);
+    public static string Gb(long b) => (b / 1073741824.0).ToString("N2", Culture);
 
     public static string Ago(DateTime t)
     {

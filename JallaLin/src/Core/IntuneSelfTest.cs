@@ -19,11 +19,11 @@ public static class IntuneSelfTest
 
         List<string> lines = [];
         int fail = 0;
-        // jr formats each check as a padded OK or FEHLER line, with " – info" when info is given,
+        // Case formats each check as a padded OK or FEHLER line, with " – info" when info is given,
         // and counts failures.
-        void jr(string what, bool ok, string info = "") { lines.Add((ok ? "OK     " : "FEHLER ") + what + (info.Length == 0 ? "" : " – " + info)); if (!ok) fail++; }
+        void Case(string what, bool ok, string info = "") { lines.Add((ok ? "OK     " : "FEHLER ") + what + (info.Length == 0 ? "" : " – " + info)); if (!ok) fail++; }
 
-        jr("Selbsttest nur im Debug-Build (DKGCLEANER_GRAPH_BASE / DKGCLEANER_INTUNE_FAKETOKEN)", false);
+        Case("Selbsttest nur im Debug-Build (DKGCLEANER_GRAPH_BASE / DKGCLEANER_INTUNE_FAKETOKEN)", false);
 
         File.WriteAllLines(Path.Combine(dir, "intune_selftest.txt"), lines);
         // Returns 1 whatever fail holds; the only recorded check is always a failure.

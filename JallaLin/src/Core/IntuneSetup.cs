@@ -110,7 +110,7 @@ public static class IntuneSetup
 
         // App-Registrierung anlegen oder – falls diese App schon einmal angelegt wurde – weiterverwenden.
         const string appName = "IT SB Cleaner Intune";
-        Say(Lang.F("App-Registrierung „{0}" + "\u201c prüfen …", appName));
+        Say(Lang.F("App-Registrierung „{0}“ prüfen …", appName));
         // The filter matches the exact display name. Only the first of up to five results is used,
         // so with several same-named apps, whichever Graph lists first is reused.
         var list = await Call(auth.AccessToken, HttpMethod.Get, $"applications?$filter=displayName eq '{appName}'&$top=5", null, ct);
@@ -224,11 +224,11 @@ public static class IntuneSetup
             Say(Lang.T("Prüfe Administrator-Zustimmung …"));
             // Grants are filtered by the service principal's object id, not by the client id. The
             // JSON node is inserted into the filter text as it is.
-            var existing2 = (await Call(auth.AccessToken, HttpMethod.Get, $"oauth2PermissionGrants?$filter=clientId eq '{appSp?["id"]}'", null, ct))?["value"]?.AsArray();
+            var grants = (await Call(auth.AccessToken, HttpMethod.Get, $"oauth2PermissionGrants?$filter=clientId eq '{appSp?["id"]}'", null, ct))?["value"]?.AsArray();
             // Counts as already granted only for an AllPrincipals grant to the Graph resource, so
             // per-user grants do not count. The comparison with true turns a missing list into
             // false.
-            var already = existing2?.OfType<JsonNode>().Any(g => J.S(g, "resourceId") == J.S(graphSp, "id") && J.S(g, "consentType") == "AllPrincipals") == true;
+            var already = grants?.OfType<JsonNode>().Any(g => J.S(g, "resourceId") == J.S(graphSp, "id") && J.S(g, "consentType") == "AllPrincipals") == true;
             if (already)
                 granted = true;
             else

@@ -54,12 +54,12 @@ namespace JallaLin.Core
         /// <summary>
         /// Serializes writers from several threads, so rotation and append never overlap.
         /// </summary>
-        private static readonly object _l = new object();
+        private static readonly object _lock = new object();
         public static string FilePath { get { return Path.Combine(Paths.DataDir, "JallaLin.log"); } }
         public static void Write(string text)
         {
             var line = string.Format("{0:yyyy-MM-dd HH:mm:ss}  {1}", DateTime.Now, text);
-            lock (_l)
+            lock (_lock)
             {
                 try
                 {

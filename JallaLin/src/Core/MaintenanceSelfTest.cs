@@ -23,7 +23,7 @@ public static class MaintenanceSelfTest
     public static List<string> Run()
     {
         var lines = new List<string>();
-        bool enOc = true;
+        bool licenseRequired = true;
         var today = DateTime.Now.Date;
         void Case(string what, bool ok, string info = "")
         {
@@ -39,21 +39,21 @@ public static class MaintenanceSelfTest
         var r = s.UpdatesUntil!.Value;
         Case("Wartung läuft: Version von heute erlaubt", LicenseCore.UpdateAllowed(s, Iso(today)), "");
         Case("Wartung läuft: Version vom letzten Wartungstag erlaubt", LicenseCore.UpdateAllowed(s, Iso(r)), "");
-        Case("Wartung läuft: Version nach dem Wartungsende " + (enOc ? "gesperrt" : "erlaubt (ohne Lizenz)"),
-            LicenseCore.UpdateAllowed(s, Iso(r.AddDays(1))) == !enOc, "");
+        Case("Wartung läuft: Version nach dem Wartungsende " + (licenseRequired ? "gesperrt" : "erlaubt (ohne Lizenz)"),
+            LicenseCore.UpdateAllowed(s, Iso(r.AddDays(1))) == !licenseRequired, "");
         Case("Wartung läuft: ohne Datum (= heute) erlaubt", LicenseCore.UpdateAllowed(s, ""), "");
-        Case("Text nennt „Updates bis“", !enOc || s.Text.Contains(Fmt.Date(r)), s.Text);
+        Case("Text nennt „Updates bis“", !licenseRequired || s.Text.Contains(Fmt.Date(r)), s.Text);
 
         var e = Sample(-30);
         Case("Wartung abgelaufen: ältere Version (vor Ablauf veröffentlicht) erlaubt", LicenseCore.UpdateAllowed(e, Iso(today.AddDays(-31))), "");
-        Case("Wartung abgelaufen: neue Version " + (enOc ? "gesperrt" : "erlaubt (ohne Lizenz)"), LicenseCore.UpdateAllowed(e, Iso(today)) == !enOc, "");
-        Case("Wartung abgelaufen: ohne Datum " + (enOc ? "gesperrt" : "erlaubt (ohne Lizenz)"), LicenseCore.UpdateAllowed(e, null) == !enOc, "");
+        Case("Wartung abgelaufen: neue Version " + (licenseRequired ? "gesperrt" : "erlaubt (ohne Lizenz)"), LicenseCore.UpdateAllowed(e, Iso(today)) == !licenseRequired, "");
+        Case("Wartung abgelaufen: ohne Datum " + (licenseRequired ? "gesperrt" : "erlaubt (ohne Lizenz)"), LicenseCore.UpdateAllowed(e, null) == !licenseRequired, "");
         var msg = LicenseCore.UpdateBlockedText(e, "9.9.9");
         Case("Hinweis nennt Version, Ablaufdatum und 20 %",
             msg.Contains("9.9.9") && msg.Contains(Fmt.Date(e.UpdatesUntil!.Value)) && msg.Contains("20 %"), msg);
-        Case("Abgelaufen: Wartung als abgelaufen markiert", e.MaintenanceExpired && (!enOc || e.Text.Length > 0), e.Text);
+        Case("Abgelaufen: Wartung als abgelaufen markiert", e.MaintenanceExpired && (!licenseRequired || e.Text.Length > 0), e.Text);
         Case("Links gesetzt (IT SB) bzw. leer (ohne Lizenz)",
-            enOc ? LicenseCore.MaintenanceUrl.StartsWith("https://") && LicenseCore.BuyUrl.Contains("app=alnolia-cleaner")
+            licenseRequired ? LicenseCore.MaintenanceUrl.StartsWith("https://") && LicenseCore.BuyUrl.Contains("app=alnolia-cleaner")
                 : LicenseCore.MaintenanceUrl.Length == 0, LicenseCore.MaintenanceUrl + " " + LicenseCore.BuyUrl);
         int? old = null;
         Case("Ohne upd (älterer Lizenzserver): alles erlaubt wie bisher",
@@ -69,10 +69,10 @@ public static class MaintenanceSelfTest
         var h31 = LicenseCore.MaintenanceHintFor(Sample(31));
         var h0 = LicenseCore.MaintenanceHintFor(Sample(0));
         var hx = LicenseCore.MaintenanceHintFor(Sample(-1));
-        Case("Hinweis 30 Tage vorher: bei 20 Tagen " + (enOc ? "ja" : "nein (ohne Lizenz)"),
-            (h20.Length > 0) == enOc && (!enOc || h20.Contains("20")), h20);
+        Case("Hinweis 30 Tage vorher: bei 20 Tagen " + (licenseRequired ? "ja" : "nein (ohne Lizenz)"),
+            (h20.Length > 0) == licenseRequired && (!licenseRequired || h20.Contains("20")), h20);
         Case("Kein Hinweis bei 31 Tagen", h31.Length == 0, h31);
-        Case("Hinweis am letzten Tag, keiner nach Ablauf", h0.Length > 0 == enOc && hx.Length == 0, h0 + " | " + hx);
+        Case("Hinweis am letzten Tag, keiner nach Ablauf", h0.Length > 0 == licenseRequired && hx.Length == 0, h0 + " | " + hx);
         return lines;
     }
 }

@@ -98,19 +98,19 @@ public sealed class ServerItem : Notify
         }
     }
 
-    private string _userDn = "";
+    private string _userDisplayName = "";
 
     public string UserDisplayName
     {
-        get => _userDn;
-        set { if (Set(ref _userDn, value ?? "")) Raise(nameof(UserDisplay)); }
+        get => _userDisplayName;
+        set { if (Set(ref _userDisplayName, value ?? "")) Raise(nameof(UserDisplay)); }
     }
 
     /// <summary>
     /// Prefers the display name, then the account name, then a dash; display name "" and user
     /// "user1" gives "user1".
     /// </summary>
-    public string UserDisplay => _userDn.Length > 0 ? _userDn : _user.Length > 0 ? _user : "–";
+    public string UserDisplay => _userDisplayName.Length > 0 ? _userDisplayName : _user.Length > 0 ? _user : "–";
 
     /// <summary>
     /// A description wins; otherwise clients show nothing and servers show the user. Description
@@ -192,13 +192,13 @@ public sealed class ServerItem : Notify
 
     public double Percent { get => _percent; set => Set(ref _percent, value); }
 
-    private bool _ind;
+    private bool _indeterminate;
 
-    public bool IsIndeterminate { get => _ind; set => Set(ref _ind, value); }
+    public bool IsIndeterminate { get => _indeterminate; set => Set(ref _indeterminate, value); }
 
-    private string _ptext = "";
+    private string _progressText = "";
 
-    public string ProgressText { get => _ptext; set => Set(ref _ptext, value); }
+    public string ProgressText { get => _progressText; set => Set(ref _progressText, value); }
 
     /// <summary>
     /// -1 marks the value as unknown, and FreeBefore then shows an empty string instead of a size.

@@ -100,7 +100,7 @@ namespace JallaLin.Core
                     {
                         // A reply without an id uses -1, which matches no pending call because ids
                         // start at 1.
-                        int id = o["id"] == null ? -1 : (int)o["id"].GetValue<int>();
+                        int id = o["id"] == null ? -1 : o["id"].GetValue<int>();
                         TaskCompletionSource<JsonNode> tcs;
                         if (_pending.TryRemove(id, out tcs))
                         {

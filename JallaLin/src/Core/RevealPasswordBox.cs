@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
-using Windows = System.Windows;
 
 namespace JallaLin.Core;
 
@@ -172,7 +171,7 @@ public class RevealPasswordBox : UserControl
     /// Parsed once and shared by all instances; the transparent background keeps the whole button
     /// area clickable.
     /// </summary>
-    private static readonly ControlTemplate EyeTemplate = (Windows.Controls.ControlTemplate)XamlReader.Parse(
+    private static readonly ControlTemplate EyeTemplate = (ControlTemplate)XamlReader.Parse(
     "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='ToggleButton'>" +
       "<Border x:Name='Bd' Background='Transparent' CornerRadius='3'>" +
         "<ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center'/>" +

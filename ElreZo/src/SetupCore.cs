@@ -488,20 +488,20 @@ namespace ElreZo
             string[] f = ShortcutFiles(o);
             // Bei einem Update nur vorhandene Verknüpfungen erneuern, die auf diese Installation zeigen.
             Func<int, bool, bool> chosen = (i, c) => isUpdate ? (c && File.Exists(f[i]) && ShortcutBelongs(f[i], o.Dir, true)) : c;
-            bool fromMenu = chosen(2, o.StartMenu);
+            bool uninstallLink = chosen(2, o.StartMenu);
             // Uninstall links under a name other than the current one are deleted when they belong
-            // to this installation; fromMenu then ensures a link under the current name replaces
-            // them when StartMenu is set.
+            // to this installation; uninstallLink then ensures a link under the current name
+            // replaces them when StartMenu is set.
             foreach (string u in UninstallLinks(o).Where(u => !string.Equals(u, f[2], StringComparison.OrdinalIgnoreCase) && File.Exists(u) && ShortcutBelongs(u, o.Dir, true)))
             {
-                fromMenu = fromMenu || o.StartMenu;
+                uninstallLink = uninstallLink || o.StartMenu;
                 try { File.Delete(u); } catch (Exception ex) { Log.Write("Verknüpfung nicht entfernt (" + u + "): " + ex.Message); }
             }
             if (chosen(0, o.Desktop)) Shortcut(f[0], target, Path.GetDirectoryName(target), icon, Tagline);
             if (chosen(1, o.StartMenu)) Shortcut(f[1], target, Path.GetDirectoryName(target), icon, Tagline);
             // The uninstall link starts uninstall.exe with the installation folder as its working
             // directory.
-            if (fromMenu) Shortcut(f[2], Path.Combine(o.Dir, "uninstall.exe"), o.Dir, icon, Localizer.FormatText("{0} entfernen (Einstellungen bleiben erhalten)", Product));
+            if (uninstallLink) Shortcut(f[2], Path.Combine(o.Dir, "uninstall.exe"), o.Dir, icon, Localizer.FormatText("{0} entfernen (Einstellungen bleiben erhalten)", Product));
         }
 
         // Liest das Ziel einer .lnk, leer bei Fehlern
